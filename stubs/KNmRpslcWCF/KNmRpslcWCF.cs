@@ -149,7 +149,7 @@ namespace KNmRpslcWCF
         public static ServiceHost Open(int port)
         {
             ServiceHost host = new ServiceHost(typeof(KNmRpslcWCF));
-            host.AddServiceEndpoint(typeof(IKNmRpslcWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + port + "/IKNmRpslcWCF");
+            host.AddServiceEndpoint(typeof(IKNmRpslcWCF), new NetTcpBinding(SecurityMode.None), "net.tcp://localhost:" + port + "/IKNmRpslcWCF", new Uri("net.tcp://127.0.0.1:" + port + "/IKNmRpslcWCF"));
             host.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             host.Open();
             return host;

@@ -3,7 +3,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using KNmRpslcBD;
 using Xunit;
 
@@ -208,6 +210,24 @@ namespace KNmRpslcBD.Tests
             object parameters = DBNull.Value, owner = null, dataOut;
             Assert.Equal("Usuario requerido", Assert.Throws<COMException>(() => refused.AS_GetRecords("Sesion", -1, out count, 0, "", ref parameters, ref owner)).Message);
             Assert.Throws<COMException>(() => plain.Generic(new object[] { "a" }, out dataOut));
+        }
+
+        [Fact]
+        public void TimedOutUpdateOrStatement_IsNotSentAgain()
+        {
+            KNmRpslc server = Connect();
+            BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            ((IContextChannel)typeof(KNmRpslc).GetField("com", hidden).GetValue(server)).OperationTimeout = TimeSpan.FromMilliseconds(300);
+            object records = typeof(KNmRpslcWCF.KNmRpslcWCF).GetField("records", hidden).GetValue(null);
+            ManualResetEvent held = new ManualResetEvent(false);
+            Task busy = Task.Run(() => { lock (records) { held.Set(); Thread.Sleep(2000); } }); // the server takes longer than the client waits
+            held.WaitOne();
+            int errors;
+            object owner = null, dataOut;
+            string error;
+            Assert.Throws<COMException>(() => server.AS_ApplyUpdates("Demora", "1;Ana", 0, out errors, ref owner));
+            Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "delete" }, out dataOut, out error));
+            busy.Wait();
         }
 
         [Fact]

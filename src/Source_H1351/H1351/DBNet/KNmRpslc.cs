@@ -104,16 +104,9 @@ namespace KNmRpslcBD
                 }
                 return obj;
             }
-            catch (TimeoutException)
+            catch (TimeoutException lTimeoutException)
             {
-                InicializaServer();
-                object obj = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount,
-                                                    ref OwnerData);
-                if (obj == null)
-                {
-                    return DBNull.Value;
-                }
-                return obj;
+                throw new COMException(lTimeoutException.GetType().FullName + Message);
             }
             catch (Exception lException)
             {
@@ -527,14 +520,9 @@ namespace KNmRpslcBD
                 pDataOUT = pObjDataOut;
                 return aux;
             }
-            catch (TimeoutException)
+            catch (TimeoutException lTimeoutException)
             {
-                InicializaServer();
-                object[] pDataIN_param = (Object[])pDataIN;
-                object[] pObjDataOut;
-                int aux = com.EjecutarSQL(pDataIN_param, out pObjDataOut, out pStError);
-                pDataOUT = pObjDataOut;
-                return aux;
+                throw new COMException(lTimeoutException.GetType().FullName + "  " + Message);
             }
             catch (Exception lException)
             {

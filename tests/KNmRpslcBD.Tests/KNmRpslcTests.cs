@@ -222,10 +222,9 @@ namespace KNmRpslcBD.Tests
             ManualResetEvent held = new ManualResetEvent(false);
             Task busy = Task.Run(() => { lock (records) { held.Set(); Thread.Sleep(2000); } }); // the server takes longer than the client waits
             held.WaitOne();
-            int errors;
-            object owner = null, dataOut;
+            object dataOut;
             string error;
-            Assert.Throws<COMException>(() => server.AS_ApplyUpdates("Demora", "1;Ana", 0, out errors, ref owner));
+            Assert.Throws<COMException>(() => Write(server, "Demora", "1;Ana"));
             Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "delete" }, out dataOut, out error));
             busy.Wait();
         }

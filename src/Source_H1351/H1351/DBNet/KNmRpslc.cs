@@ -75,7 +75,7 @@ namespace KNmRpslcBD
         #endregion
 
         //AppServer Operation
-        #region IAppServerA Members
+        #region IAppServer Members
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount,
                                       ref object OwnerData)
         {

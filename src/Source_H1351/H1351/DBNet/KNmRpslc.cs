@@ -333,18 +333,18 @@ namespace KNmRpslcBD
 
         public int Generic(object pDataIN, out object pDataOUT)
         {
-            object[] pDataIn;
+            object[] pObjDataIn;
             if (pDataIN is DBNull)
             {
-                pDataIn = new object[1];
-                pDataIn[0] = "";
+                pObjDataIn = new object[1];
+                pObjDataIn[0] = "";
             }
             else
-                pDataIn = (Object[])pDataIN;
+                pObjDataIn = (Object[])pDataIN;
             try
             {
                 Object[] pObjDataOut;
-                int aux = com.Generic(pDataIn, out pObjDataOut);
+                int aux = com.Generic(pObjDataIn, out pObjDataOut);
                 pDataOUT = pObjDataOut;
                 return aux;
             }

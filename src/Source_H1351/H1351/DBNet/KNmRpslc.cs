@@ -370,8 +370,7 @@ namespace KNmRpslcBD
         {
             try
             {
-                DateTime aux = com.BuscarFechaServidor();
-                return aux;
+                return com.BuscarFechaServidor();
             }
             catch (FaultException lFaultException)
             {
@@ -449,8 +448,7 @@ namespace KNmRpslcBD
             try
             {
                 object[] pDataIn_param = (Object[])pDataIN;
-                int aux = com.GenerarRMT(pDataIn_param);
-                return aux;
+                return com.GenerarRMT(pDataIn_param);
             }
             catch (FaultException lFaultException)
             {

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
-using System.Security.Cryptography.X509Certificates;
-using System.ServiceModel.Description;
 using KactusDiscovery;
 
 namespace KNmRpslcBD
@@ -44,7 +42,7 @@ namespace KNmRpslcBD
             Set_Appserver(g_server, g_port);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
-                throw new System.Runtime.InteropServices.COMException(g_Txterror);
+                throw new COMException(g_Txterror);
             }
         }
 

@@ -120,7 +120,7 @@ namespace KNmRpslcBD
             if (Params is DBNull)
                 Params = "";
             Object[] pObjParams = null;
-            if (Params is Object[] && (!(Params is DBNull)))
+            if (Params is Object[])
                 pObjParams = (Object[])Params;
             else
             {
@@ -393,7 +393,6 @@ namespace KNmRpslcBD
             try
             {
                 com.ActualizarSalidas(pStCodProg);
-                return;
             }
             catch (FaultException lFaultException)
             {
@@ -421,7 +420,6 @@ namespace KNmRpslcBD
                 object[] pObjDataOut;
                 com.BuscarPathProgramaArreglo(pArrPrograma_param, pStParams, pStTipUsua, pStCodUsua, out pObjDataOut);
                 pDataOUT = pObjDataOut;
-                return;
             }
             catch (FaultException lFaultException)
             {
@@ -473,7 +471,6 @@ namespace KNmRpslcBD
             {
                 object[] pDataIn_param = (Object[])pDataIN;
                 com.AsignaEmpresa(pDataIn_param);
-                return;
             }
             catch (FaultException lFaultException)
             {
